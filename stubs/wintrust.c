@@ -2,7 +2,7 @@
  * as WinTrust in src/Program.cs calls it. Built as libwintrust.so beside the exe, where Mono
  * finds it for "wintrust.dll".
  *
- * WTD_STATEACTION_VERIFY hands the file to osslsigncode, which checks its Authenticode
+ * Verifying (WTD_STATEACTION_VERIFY) hands the file to osslsigncode, which checks its Authenticode
  * signature, the digest against the file's content, and the chain against this machine's
  * trusted roots; CRLs are not fetched (WTD_REVOKE_NONE). WTD_STATEACTION_CLOSE has nothing
  * to release. */
@@ -14,8 +14,6 @@
 #include <sys/wait.h>
 
 #define TRUST_E_FAIL 0x800B010Bu
-#define WTD_CHOICE_FILE 1u
-#define WTD_STATEACTION_VERIFY 1u
 #define WTD_STATEACTION_CLOSE 2u
 
 extern char **environ;
@@ -109,10 +107,6 @@ uint32_t WinVerifyTrust(void *hwnd, const void *action, WINTRUST_DATA *data) {
     (void)action;
     if (data->dwStateAction == WTD_STATEACTION_CLOSE) {
         return 0;
-    }
-    if (data->dwStateAction != WTD_STATEACTION_VERIFY || data->dwUnionChoice != WTD_CHOICE_FILE
-            || !data->pFile || !data->pFile->pcwszFilePath) {
-        return TRUST_E_FAIL;
     }
     char *path = utf8_from_utf16(data->pFile->pcwszFilePath);
     if (!path) {
