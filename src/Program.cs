@@ -30,7 +30,11 @@ static class NarcCountSetup {
     static int Main(string[] args) {
         // This mode downloads nothing and runs nothing. It only applies SignatureProblem to the
         // named file.
-        if (args.Length == 2 && args[0] == "--check-file") {
+        if (args.Length > 0 && args[0] == "--check-file") {
+            if (args.Length != 2) {
+                Console.Error.WriteLine("Usage: NarcCountSetup.exe --check-file \"PATH\" (one path, in quotes if it has spaces)");
+                return 1;
+            }
             return CheckFile(args[1]);
         }
         string folder = null;
@@ -295,7 +299,7 @@ static class WinTrust {
             Data data = new Data();
             data.cbStruct = (uint)Marshal.SizeOf(typeof(Data));
             data.dwUIChoice = 2;          // WTD_UI_NONE: no dialog of its own
-            data.fdwRevocationChecks = 0; // WTD_REVOKE_NONE: no network, no waiting
+            data.fdwRevocationChecks = 1; // WTD_REVOKE_WHOLECHAIN: a revoked certificate in the chain is refused
             data.dwUnionChoice = 1;       // WTD_CHOICE_FILE
             data.pFile = infoPtr;
             data.dwStateAction = 1;       // WTD_STATEACTION_VERIFY

@@ -4,8 +4,9 @@
  *
  * Verifying (WTD_STATEACTION_VERIFY) hands the file to osslsigncode, which checks its Authenticode
  * signature, the digest against the file's content, and the chain against this machine's
- * trusted roots; CRLs are not fetched (WTD_REVOKE_NONE). WTD_STATEACTION_CLOSE has nothing
- * to release. */
+ * trusted roots. Where revocation is to be checked (anything but WTD_REVOKE_NONE), it also fetches the CRL
+ * that the signer's certificate names and refuses a revoked certificate; for WTD_REVOKE_NONE, CRLs are neither
+ * fetched nor checked. WTD_STATEACTION_CLOSE has nothing to release. */
 #include <errno.h>
 #include <fcntl.h>
 #include <spawn.h>
@@ -14,6 +15,7 @@
 #include <sys/wait.h>
 
 #define TRUST_E_FAIL 0x800B010Bu
+#define WTD_REVOKE_NONE 0u
 #define WTD_STATEACTION_CLOSE 2u
 
 extern char **environ;
@@ -79,14 +81,18 @@ static char *utf8_from_utf16(const uint16_t *in) {
     return out;
 }
 
-/* Runs osslsigncode verify on the file, with its output discarded; 0 if it succeeds. */
-static uint32_t verify_file(const char *path) {
+/* Runs osslsigncode verify on the file, with its output discarded; 0 if it succeeds. -ignore-crl is
+ * left off when revocation is to be checked. */
+static uint32_t verify_file(const char *path, int check_revocation) {
     posix_spawn_file_actions_t io;
     posix_spawn_file_actions_init(&io);
     posix_spawn_file_actions_addopen(&io, 0, "/dev/null", O_RDONLY, 0);
     posix_spawn_file_actions_addopen(&io, 1, "/dev/null", O_WRONLY, 0);
     posix_spawn_file_actions_addopen(&io, 2, "/dev/null", O_WRONLY, 0);
-    char *argv[] = { "osslsigncode", "verify", "-ignore-crl", "-in", (char *)path, NULL };
+    char *argv[] = { "osslsigncode", "verify", "-in", (char *)path, "-ignore-crl", NULL };
+    if (check_revocation) {
+        argv[4] = NULL;
+    }
     pid_t pid;
     int started = posix_spawnp(&pid, "osslsigncode", &io, NULL, argv, environ);
     posix_spawn_file_actions_destroy(&io);
@@ -112,7 +118,7 @@ uint32_t WinVerifyTrust(void *hwnd, const void *action, WINTRUST_DATA *data) {
     if (!path) {
         return TRUST_E_FAIL;
     }
-    uint32_t result = verify_file(path);
+    uint32_t result = verify_file(path, data->fdwRevocationChecks != WTD_REVOKE_NONE);
     free(path);
     return result;
 }
