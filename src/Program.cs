@@ -242,7 +242,7 @@ static class NarcCountSetup {
         }
         // The comma after the name means a subject such as "CN=Example Publisher Inc.X" does not
         // pass. A subject of exactly the name, with nothing after it, is accepted as well.
-        if (!signer.Subject.StartsWith("CN=Example Publisher Inc.,") && signer.Subject != Publisher) {
+        if (!signer.Subject.StartsWith(Publisher + ",") && signer.Subject != Publisher) {
             return "It is signed by someone else: " + signer.Subject;
         }
         // Ordinal and case-sensitive: the issuer must contain this exact text.
