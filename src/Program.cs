@@ -119,13 +119,12 @@ static class NarcCountSetup {
         rules.SetOwner(admins);
         // true blocks inheritance from ProgramData. false drops the inherited rules instead of
         // copying them, so only the two rules added below apply.
-        rules.SetAccessRuleProtection(true, false); // keep only the rules set here
+        rules.SetAccessRuleProtection(true, false);
         foreach (SecurityIdentifier who in new[] { admins, system }) {
             rules.AddAccessRule(new FileSystemAccessRule(who, FileSystemRights.FullControl,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None,
                 AccessControlType.Allow));
         }
-        // A folder that was already there keeps its own rules, so it is checked.
         Directory.CreateDirectory(root, rules);
         // CreateDirectory leaves an existing folder's security as it is, so the folder is checked
         // the same way whether it was just made or already there.
