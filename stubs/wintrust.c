@@ -89,10 +89,7 @@ static uint32_t verify_file(const char *path, int check_revocation) {
     posix_spawn_file_actions_addopen(&io, 0, "/dev/null", O_RDONLY, 0);
     posix_spawn_file_actions_addopen(&io, 1, "/dev/null", O_WRONLY, 0);
     posix_spawn_file_actions_addopen(&io, 2, "/dev/null", O_WRONLY, 0);
-    char *argv[] = { "osslsigncode", "verify", "-in", (char *)path, "-ignore-crl", NULL };
-    if (check_revocation) {
-        argv[4] = NULL;
-    }
+    char *argv[] = { "osslsigncode", "verify", "-in", (char *)path, check_revocation ? NULL : "-ignore-crl", NULL };
     pid_t pid;
     int started = posix_spawnp(&pid, "osslsigncode", &io, NULL, argv, environ);
     posix_spawn_file_actions_destroy(&io);
